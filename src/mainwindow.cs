@@ -87,6 +87,20 @@ namespace IBUSLogger
 		};
 
 
+		[StructLayout(LayoutKind.Sequential)]
+		public struct SYSTEMTIME
+		{
+			public ushort wYear;
+			public ushort wMonth;
+			public ushort wDayOfWeek;
+			public ushort wDay;
+			public ushort wHour;
+			public ushort wMinute;
+			public ushort wSecond;
+			public ushort wMilliseconds;
+		}
+
+
 		[DllImport("kernel32.dll", SetLastError = true)]
 		public static extern bool SetSystemTime(ref SYSTEMTIME st);
 

@@ -210,7 +210,7 @@ namespace IBUSLogger
 					if (res != MessageBoxResult.Yes) return;
 				}
 
-				OpenPort();
+				if (!OpenPort()) return;
 				SetTime();
 				ShowStatus();
 
@@ -1259,7 +1259,7 @@ namespace IBUSLogger
 
 		private void btnConfig_Click(object sender, RoutedEventArgs e)
 		{
-			GetInfo(false);
+			if (OpenPort()) GetInfo(false);
 		}
 
 		private string GetInfo(bool silent = false)

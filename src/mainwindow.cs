@@ -210,6 +210,7 @@ namespace IBUSLogger
 					if (res != MessageBoxResult.Yes) return;
 				}
 
+				log = new LogData();
 				if (!OpenPort()) return;
 				SetTime();
 				ShowStatus();

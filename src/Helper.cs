@@ -24,9 +24,9 @@ namespace IBUSLogger
       int j = 0;
       for (int i = 0; i < arr.Length; i++)
       {
-        // Lowercase or non-hex characters give values outside 0..15, which this range check
-        // catches only sometimes.
-        int byteValue = (GetHexVal(hex[j++]) << 4) + GetHexVal(hex[j++]);
+        // Lowercase or non-hex characters give -1, which makes the value negative, so the range
+        // check below rejects them.
+        int byteValue = (GetHexVal(hex[j++]) << 4) | GetHexVal(hex[j++]);
 
         if ((byteValue < 0) || (byteValue > 255))
         {
@@ -51,7 +51,10 @@ namespace IBUSLogger
       int val = hex;
 
       // Maps '0'-'9' by subtracting 48 and 'A'-'F' by subtracting 55, so 'B' (66) gives 11.
-      return (val - ((val < 58) ? 48 : 55));
+      // Any other character gives -1.
+      if ((val >= 48) && (val <= 57)) return (val - 48);
+      if ((val >= 65) && (val <= 70)) return (val - 55);
+      return (-1);
     }
   }
 }

@@ -57,6 +57,7 @@ namespace IBUSLogger.Tests
       Assert.Equal(speed, Helper.StringToByteArray("80 05 BF 18 32 00 5E   "));
       Assert.Null(Helper.StringToByteArray("80 05 B"));
       Assert.Null(Helper.StringToByteArray("G0 05"));
+      Assert.Null(Helper.StringToByteArray("80 0a"));
     }
 
     /// <summary>

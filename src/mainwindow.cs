@@ -143,8 +143,8 @@ namespace IBUSLogger
 				readThread.Abort();
 			}
 
-			// Both threads are stopped before saving, so the log is not changing while it is
-			// serialized.
+			// Both threads are stopped, and the port is closed before saving, so the log is not
+			// changing while it is serialized.
 			displayThread.Abort();
 
 			using (FileStream fs = new FileStream(logFileName, FileMode.Create))
@@ -231,8 +231,8 @@ namespace IBUSLogger
 
 				log.Info = GetInfo(true);
 
-				SaveLog();
 				ClosePort();
+				SaveLog();
 			}
 		}
 

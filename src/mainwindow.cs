@@ -1482,12 +1482,12 @@ namespace IBUSLogger
 
 			byte cs = 0;
 			// Bytes index .. index + length + 1 are XORed: source, length, then length bytes
-			// including the checksum. If the buffer ends early, the partial XOR is tested as is.
+			// including the checksum. If the buffer ends early, the frame is not complete yet.
 			int size = _usbreceivebuf[index + 1] + 1;
 			for (int i = 0; i <= size; i++)
 			{
 				if (index + i >= _usbreceivebuf.Count)
-					break;
+					return false;
 				cs ^= _usbreceivebuf[index + i];
 			}
 			return (cs == 0);

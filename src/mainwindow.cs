@@ -959,7 +959,7 @@ namespace IBUSLogger
 
 		private string ShowStatus()
 		{
-			if ((_usbPort != null) && !_usbPort.IsOpen)
+			if ((_usbPort == null) || !_usbPort.IsOpen)
 			{
 				return "ERROR: USB port not open!";
 			}
@@ -1044,7 +1044,7 @@ namespace IBUSLogger
 
 		private string ShowCarModel()
 		{
-			if ((_usbPort != null) && !_usbPort.IsOpen)
+			if ((_usbPort == null) || !_usbPort.IsOpen)
 			{
 				return "ERROR: USB port not open!";
 			}

@@ -1344,9 +1344,8 @@ namespace IBUSLogger
 
 
 		/// <summary>
-		/// This is a plain forward scan that resets to 0 on a mismatch without re-testing the
-		/// current byte. A pattern whose first byte repeats just before a true match can therefore
-		/// be missed.
+		/// This is a plain forward scan. On a mismatch the current byte is tested again as the
+		/// pattern's first byte, which no answer pattern repeats.
 		/// </summary>
 		private int IndexOfAnswer(byte[] pattern, int offset = 0)
 		{
@@ -1358,7 +1357,7 @@ namespace IBUSLogger
 				else
 				{
 					// not matching, reset to start alars
-					i = 0;
+					i = (_usbreceivebuf[j] == pattern[0]) ? 1 : 0;
 				}
 				if (pattern.Length == i)  // index of first char
 				{

@@ -402,13 +402,13 @@ namespace IBUSLogger
 									t += ((uint)br.ReadByte() << 16);
 									t += tm;
 									byte val = br.ReadByte();
-									if (t >= 16777215)
+									if ((t - tm) >= 16777215)
 									{
 										Debug.WriteLine("Error: wrong t");
 									}
 									if (t <= ot)
 									{
-										if ((t < 10000) && (t > 16477216))
+										if (((t - tm) < 10000) && ((ot - tm) > 16477216))
 										{
 											// next clock wrap around
 											t += 16777216;

@@ -440,6 +440,8 @@ namespace IBUSLogger
 							log.Info = $"Log Data from IBUS-Hardware Logger\r\n{b} bytes recorded";
 						}
 					}
+					else
+						throw new InvalidDataException("Unknown file type");
 				}
 				catch (Exception ex)
 				{

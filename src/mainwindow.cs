@@ -455,7 +455,7 @@ namespace IBUSLogger
 
 		private List<PlayEntry> ReadPlayData(string fileName)
 		{
-			log = null;
+			log = new LogData();
 			if (!File.Exists(fileName))
 			{
 				MessageBox.Show("Log data\r\n'" + fileName + "'\r\ndoes not exist.", "Error", MessageBoxButton.OK, MessageBoxImage.Error);

@@ -1408,7 +1408,7 @@ namespace IBUSLogger
 					if ((msg[8].Data & 0x08) != 0)
 						sb.AppendLine("BRK L");
 					if ((msg[8].Data & 0x10) != 0)
-						sb.AppendLine("BRK L");
+						sb.AppendLine("BRK R");
 					if ((msg[10].Data & 0x10) != 0)
 						sb.AppendLine("BL M");
 					if ((msg[9].Data & 0x08) != 0)
@@ -1464,7 +1464,7 @@ namespace IBUSLogger
 					if ((msg[8].Data & 0x08) != 0)
 						sb.AppendLine("BRK L");
 					if ((msg[8].Data & 0x10) != 0)
-						sb.AppendLine("BRK L");
+						sb.AppendLine("BRK R");
 					if ((msg[8].Data & 0x01) != 0)
 						sb.AppendLine("BL M");
 					if ((msg[12].Data & 0x02) != 0)

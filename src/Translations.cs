@@ -38,8 +38,8 @@ namespace IBUSLogger
     public string DataBinary
     {
       // Writes bytes as "0A 1B", the same spaced format StringToByteArray reads back.
-      get { return (BitConverter.ToString(Data).Replace('-', ' ')); }
-      // Malformed text leaves Data null, and the getter then passes null to BitConverter.ToString.
+      get { return ((Data == null) ? null : BitConverter.ToString(Data).Replace('-', ' ')); }
+      // Malformed text leaves Data null, and the getter then writes no attribute.
       set { Data = Helper.StringToByteArray(value); }
     }
 

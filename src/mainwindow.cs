@@ -570,9 +570,9 @@ namespace IBUSLogger
 					}
 					long absstart = telegram.Entries.First().Time;
 
-					long lastDriverLightTime = absstart;
-					long lastPassLightTime = absstart;
-					long lastIndicatorTime = absstart;
+					long lastLeftIndicatorTime = absstart;
+					long lastIndicatorOffTime = absstart;
+					long lastRightIndicatorTime = absstart;
 					long lastSpeedTime = absstart;
 
 					if (!String.IsNullOrEmpty(log.Info))
@@ -637,38 +637,38 @@ namespace IBUSLogger
 								// link
 								sbComment.Append("Indicator Left");
 								long ptime = telegram.Entries.First().Time;
-								double lastSignal = TimeSpan.FromTicks(ptime - lastDriverLightTime).TotalMilliseconds;
-								double lastKZ = TimeSpan.FromTicks(ptime - lastIndicatorTime).TotalMilliseconds;
-								double lastOhne = TimeSpan.FromTicks(ptime - lastPassLightTime).TotalMilliseconds;
+								double sinceLeft = TimeSpan.FromTicks(ptime - lastLeftIndicatorTime).TotalMilliseconds;
+								double sinceRight = TimeSpan.FromTicks(ptime - lastRightIndicatorTime).TotalMilliseconds;
+								double sinceOff = TimeSpan.FromTicks(ptime - lastIndicatorOffTime).TotalMilliseconds;
 								// a is the shortest time since any of the three indicator states
 								// was last seen. All three start at the first telegram's time.
-								double lastAny = Math.Min(lastOhne, Math.Min(lastSignal, lastKZ));
-								sbComment.Append($" Light:{text.Substring(13, 1)}   a:{lastAny} ms   l:{lastSignal} ms   o:{lastOhne} ms");
-								lastDriverLightTime = ptime;
+								double sinceAny = Math.Min(sinceOff, Math.Min(sinceLeft, sinceRight));
+								sbComment.Append($" Light:{text.Substring(13, 1)}   a:{sinceAny} ms   l:{sinceLeft} ms   o:{sinceOff} ms");
+								lastLeftIndicatorTime = ptime;
 							}
 							if (text.Substring(12, 1) == "4")
 							{
 								// rechts
 								sbComment.Append("Indicator Right");
 								long ptime = telegram.Entries.First().Time;
-								double lastSignal = TimeSpan.FromTicks(ptime - lastDriverLightTime).TotalMilliseconds;
-								double lastKZ = TimeSpan.FromTicks(ptime - lastIndicatorTime).TotalMilliseconds;
-								double lastOhne = TimeSpan.FromTicks(ptime - lastPassLightTime).TotalMilliseconds;
-								double lastAny = Math.Min(lastOhne, Math.Min(lastSignal, lastKZ));
-								sbComment.Append($" Light:{text.Substring(13, 1)}   a:{lastAny} ms   r:{lastKZ} ms   o:{lastOhne} ms");
-								lastIndicatorTime = ptime;
+								double sinceLeft = TimeSpan.FromTicks(ptime - lastLeftIndicatorTime).TotalMilliseconds;
+								double sinceRight = TimeSpan.FromTicks(ptime - lastRightIndicatorTime).TotalMilliseconds;
+								double sinceOff = TimeSpan.FromTicks(ptime - lastIndicatorOffTime).TotalMilliseconds;
+								double sinceAny = Math.Min(sinceOff, Math.Min(sinceLeft, sinceRight));
+								sbComment.Append($" Light:{text.Substring(13, 1)}   a:{sinceAny} ms   r:{sinceRight} ms   o:{sinceOff} ms");
+								lastRightIndicatorTime = ptime;
 							}
 							if (text.Substring(12, 1) == "0")
 							{
 								// ohne
 								sbComment.Append("Indicator OFF");
 								long ptime = telegram.Entries.First().Time;
-								double lastSignal = TimeSpan.FromTicks(ptime - lastDriverLightTime).TotalMilliseconds;
-								double lastKZ = TimeSpan.FromTicks(ptime - lastIndicatorTime).TotalMilliseconds;
-								double lastOhne = TimeSpan.FromTicks(ptime - lastPassLightTime).TotalMilliseconds;
-								double lastAny = Math.Min(lastOhne, Math.Min(lastSignal, lastKZ));
-								sbComment.Append($" Light:{text.Substring(13, 1)}   a:{lastAny} ms   l:{lastSignal} ms   r:{lastKZ} ms");
-								lastPassLightTime = ptime;
+								double sinceLeft = TimeSpan.FromTicks(ptime - lastLeftIndicatorTime).TotalMilliseconds;
+								double sinceRight = TimeSpan.FromTicks(ptime - lastRightIndicatorTime).TotalMilliseconds;
+								double sinceOff = TimeSpan.FromTicks(ptime - lastIndicatorOffTime).TotalMilliseconds;
+								double sinceAny = Math.Min(sinceOff, Math.Min(sinceLeft, sinceRight));
+								sbComment.Append($" Light:{text.Substring(13, 1)}   a:{sinceAny} ms   l:{sinceLeft} ms   r:{sinceRight} ms");
+								lastIndicatorOffTime = ptime;
 							}
 
 						}
@@ -678,12 +678,12 @@ namespace IBUSLogger
 							sbComment.Append("* " + DecodeLCMMessage(telegram.Entries).TrimEnd('\r', '\n').Replace("\r\n", " | "));
 
 							long ptime = telegram.Entries.First().Time;
-							double lastSignal = TimeSpan.FromTicks(ptime - lastDriverLightTime).TotalMilliseconds;
-							double lastKZ = TimeSpan.FromTicks(ptime - lastIndicatorTime).TotalMilliseconds;
-							double lastOhne = TimeSpan.FromTicks(ptime - lastPassLightTime).TotalMilliseconds;
-							double lastAny = Math.Min(lastOhne, Math.Min(lastSignal, lastKZ));
+							double sinceLeft = TimeSpan.FromTicks(ptime - lastLeftIndicatorTime).TotalMilliseconds;
+							double sinceRight = TimeSpan.FromTicks(ptime - lastRightIndicatorTime).TotalMilliseconds;
+							double sinceOff = TimeSpan.FromTicks(ptime - lastIndicatorOffTime).TotalMilliseconds;
+							double sinceAny = Math.Min(sinceOff, Math.Min(sinceLeft, sinceRight));
 
-							sbComment.Append($" | {lastAny} ms");
+							sbComment.Append($" | {sinceAny} ms");
 						}
 
 						if (text.StartsWith("00 04 BF 72 "))
@@ -711,8 +711,8 @@ namespace IBUSLogger
 							sbComment.Append((v * 2).ToString());
 
 							long ptime = telegram.Entries.First().Time;
-							double lastSensor = TimeSpan.FromTicks(ptime - lastSpeedTime).TotalMilliseconds;
-							sbComment.Append($"    {lastSensor} ms");
+							double sinceLastSpeed = TimeSpan.FromTicks(ptime - lastSpeedTime).TotalMilliseconds;
+							sbComment.Append($"    {sinceLastSpeed} ms");
 							lastSpeedTime = ptime;
 						}
 

@@ -474,25 +474,25 @@ namespace IBUSLogger
 							while(!sr.EndOfStream)
 							{
 								PlayEntry pe = new PlayEntry();
-								var log = sr.ReadLine();
+								var line = sr.ReadLine();
 
 								// Play lines begin with a 23-character timestamp in the same
 								// layout the export writes. Lines that fail to parse are skipped.
-								if (!DateTime.TryParse(log.Substring(0, 23), out pe.Time))
+								if (!DateTime.TryParse(line.Substring(0, 23), out pe.Time))
 									continue;
 
-								int index = log.IndexOf(": ");
-								string data = log.Substring(index + 2).TrimStart();
+								int index = line.IndexOf(": ");
+								string data = line.Substring(index + 2).TrimStart();
 								data = data.Trim();
 								// Text after "!" in an export line is a comment. A line holding
 								// only a comment has no data.
 								if (data.StartsWith("!")) continue; // comment only
 
-								var time2 = data.IndexOf('!');
-								if (time2 >= 0)
+								var commentIndex = data.IndexOf('!');
+								if (commentIndex >= 0)
 								{
 									// time comment
-									data = data.Substring(0, time2);
+									data = data.Substring(0, commentIndex);
 									// A "!" after data marks the telegram as bad here, matching
 									// the "! Invalid Data" lines from export.
 									pe.IsBad = true;

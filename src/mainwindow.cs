@@ -602,12 +602,12 @@ namespace IBUSLogger
 						DateTime dt = new DateTime(telegram.Entries[0].Time);
 						sb.Append($"{dt:yyyy-MM-dd HH\\:mm\\:ss\\.fff}:  ");
 
-						StringBuilder sb2 = new StringBuilder();
+						StringBuilder sbHex = new StringBuilder();
 
 						foreach (var le in telegram.Entries)
 						{
 							// converted to string hex values
-							sb2.Append($"{le.Data:X2} ");
+							sbHex.Append($"{le.Data:X2} ");
 						}
 
 						if (telegram.IsBad)
@@ -615,7 +615,7 @@ namespace IBUSLogger
 							sb.Append("! Invalid Data: ");
 						}
 
-						string text = sb2.ToString();
+						string text = sbHex.ToString();
 						sb.Append(text);
 
 						int l1 = sb.Length;
@@ -743,9 +743,9 @@ namespace IBUSLogger
 							}
 							else
 							{
-								var rttype = text.Substring(9, 2);
+								var command = text.Substring(9, 2);
 								sbComment.Append("Radio -> Module ");
-								switch (rttype)
+								switch (command)
 								{
 									case "07":
 										sbComment.Append("Store Car Configuration");
@@ -966,10 +966,10 @@ namespace IBUSLogger
 				return "ERROR: USB port not open!";
 			}
 
-			byte[] buffer1 = { 0xAB, 0x03, 0xAA, 0xE0, 0xE2 };
+			byte[] request = { 0xAB, 0x03, 0xAA, 0xE0, 0xE2 };
 			var pattern = new byte[] { 0xAA, 0x19, 0xAB, 0xE0 };
 
-			int index = WriteAndGetIndexOfAnswer(buffer1, pattern);
+			int index = WriteAndGetIndexOfAnswer(request, pattern);
 			string info = "";
 			if (index >= 0)
 			{
@@ -1035,7 +1035,7 @@ namespace IBUSLogger
 			}
 			else
 			{
-				info += $"ERROR: received:{_usbreceivebuf.Count} expected: {buffer1.Length + 35}";
+				info += $"ERROR: received:{_usbreceivebuf.Count} expected: {request.Length + 35}";
 			}
 			info += "\r\n";
 
@@ -1052,10 +1052,10 @@ namespace IBUSLogger
 			}
 
 			// read complete car config
-			byte[] buffer1 = { 0xAB, 0x03, 0xAA, 0x08, 0x0A };
+			byte[] request = { 0xAB, 0x03, 0xAA, 0x08, 0x0A };
 			var pattern = new byte[] { 0xAA, 0x0F, 0xAB, 0x08 };
 
-			int index = WriteAndGetIndexOfAnswer(buffer1, pattern);
+			int index = WriteAndGetIndexOfAnswer(request, pattern);
 			string info = "";
 			if (index >= 0)
 			{
@@ -1100,7 +1100,7 @@ namespace IBUSLogger
 			}
 			else
 			{
-				info += $"ERROR: received:{_usbreceivebuf.Count} expected: {buffer1.Length + 35}";
+				info += $"ERROR: received:{_usbreceivebuf.Count} expected: {request.Length + 35}";
 			}
 			info += "\r\n";
 
@@ -1113,21 +1113,21 @@ namespace IBUSLogger
 		private void SetTime()
 		{
 			DateTime dt = DateTime.UtcNow;
-			byte[] buffer1 = { 0xAB, 0x00, 0xAA, 0xE2, 0x00, 0x00, 0x00, 0x00 };
+			byte[] request = { 0xAB, 0x00, 0xAA, 0xE2, 0x00, 0x00, 0x00, 0x00 };
 
 			// Seconds since 1970 in UTC, written big-endian into bytes 4-7. The length byte is
 			// filled in by SendTelegram.
 			uint time = (uint)(dt - new DateTime(1970, 1, 1)).TotalSeconds;
 
-			buffer1[7] = (byte)time;
+			request[7] = (byte)time;
 			time = time >> 8;
-			buffer1[6] = (byte)time;
+			request[6] = (byte)time;
 			time = time >> 8;
-			buffer1[5] = (byte)time;
+			request[5] = (byte)time;
 			time = time >> 8;
-			buffer1[4] = (byte)time;
+			request[4] = (byte)time;
 
-			SendTelegram(_usbPort, buffer1);
+			SendTelegram(_usbPort, request);
 		}
 
 		private string DumpLightSequences()
@@ -1139,9 +1139,9 @@ namespace IBUSLogger
 				if (b == 0x10)
 					result += "CH:\r\n";
 				else result += "LH:\r\n";
-				byte[] buffer1 = { 0xAB, 0x03, 0xAA, 0xD1, 0x10, 0x00 };
+				byte[] request = { 0xAB, 0x03, 0xAA, 0xD1, 0x10, 0x00 };
 				var pattern = new byte[] { 0xAA, 0x08, 0xAB, 0xD1 };
-				buffer1[4] = b;
+				request[4] = b;
 
 				byte index = 0;
 				int pos = -1;
@@ -1151,8 +1151,8 @@ namespace IBUSLogger
 				{
 					// Entries are requested by rising index until a reply with first byte 0xFF
 					// marks the end, or no answer comes.
-					buffer1[5] = index++;
-					pos = WriteAndGetIndexOfAnswer(buffer1, pattern);
+					request[5] = index++;
+					pos = WriteAndGetIndexOfAnswer(request, pattern);
 					if (pos >= 0)
 					{
 						Array.Copy(_usbreceivebuf.ToArray(), pos + 4, bt, 0, bt.Length);
@@ -1175,11 +1175,11 @@ namespace IBUSLogger
 			string result = "";
 			for (byte n = 0; n < 8; n++)
 			{
-				byte[] buffer1 = { 0xAB, 0x04, 0xAA, 0x31, 0x00 };
+				byte[] request = { 0xAB, 0x04, 0xAA, 0x31, 0x00 };
 				var pattern = new byte[] { 0xAA, 0x09, 0xAB, 0x31 };
-				buffer1[4] = n;
+				request[4] = n;
 
-				int pos = WriteAndGetIndexOfAnswer(buffer1, pattern);
+				int pos = WriteAndGetIndexOfAnswer(request, pattern);
 				if (pos >= 0)
 				{
 					byte[] bt = new byte[6];
@@ -1188,7 +1188,7 @@ namespace IBUSLogger
 					DateTime dt = DateTime.UtcNow;
 					// Start hour and minute are stored as today's time. The shown code does not
 					// set DateTimeKind, so it stays Unspecified and ToLocalTime treats it as UTC.
-					DateTime ddt = new DateTime(dt.Year, dt.Month, dt.Day, (int)bt[1], (int)bt[2], 0).ToLocalTime();
+					DateTime startTime = new DateTime(dt.Year, dt.Month, dt.Day, (int)bt[1], (int)bt[2], 0).ToLocalTime();
 
 					string s = "";
 					if ((bt[4] & 0x04) != 0) s += "MO ";
@@ -1201,7 +1201,7 @@ namespace IBUSLogger
 					if ((bt[4] & 0x01) != 0) s += "REPEAT ";
 					s = s.Trim();
 
-					result += $"Timer{bt[0]}  StartTime: {ddt.Hour:00}:{ddt.Minute:00}  Duration: {bt[3]:00}min  Days: {s}  Flags:{bt[5]:X2}\r\n";
+					result += $"Timer{bt[0]}  StartTime: {startTime.Hour:00}:{startTime.Minute:00}  Duration: {bt[3]:00}min  Days: {s}  Flags:{bt[5]:X2}\r\n";
 				}
 				else
 				{
@@ -1214,10 +1214,10 @@ namespace IBUSLogger
 		private string GetGPSData()
 		{
 			string result = "";
-			byte[] buffer1 = { 0xAB, 0x00, 0xAA, 0x21 };
+			byte[] request = { 0xAB, 0x00, 0xAA, 0x21 };
 			var pattern = new byte[] { 0xAA, 0x0E, 0xAB, 0x21 };
 
-			int pos = WriteAndGetIndexOfAnswer(buffer1, pattern);
+			int pos = WriteAndGetIndexOfAnswer(request, pattern);
 			if (pos >= 0)
 			{
 				var bt = new byte[4];
@@ -1228,10 +1228,10 @@ namespace IBUSLogger
 				float lat = BitConverter.ToSingle(data, pos + 4);
 				float lon = BitConverter.ToSingle(data, pos + 8);
 				byte mode = data[pos + 12];
-				sbyte h1 = (sbyte)data[pos + 13];
-				sbyte h2 = (sbyte)data[pos + 14];
+				sbyte startDelay = (sbyte)data[pos + 13];
+				sbyte endDelay = (sbyte)data[pos + 14];
 
-				result += $"Latitude = {lat}  Longitude = {lon}  Mode = {mode}  StartDelay = {h1}  EndDelay = {h2}\r\n";
+				result += $"Latitude = {lat}  Longitude = {lon}  Mode = {mode}  StartDelay = {startDelay}  EndDelay = {endDelay}\r\n";
 			}
 			return result;
 		}
@@ -1239,10 +1239,10 @@ namespace IBUSLogger
 		private string GetLightData()
 		{
 			string result = "";
-			byte[] buffer1 = { 0xAB, 0x00, 0xAA, 0x41 };
+			byte[] request = { 0xAB, 0x00, 0xAA, 0x41 };
 			var pattern = new byte[] { 0xAA, 0x0B, 0xAB, 0x41 };
 
-			int pos = WriteAndGetIndexOfAnswer(buffer1, pattern);
+			int pos = WriteAndGetIndexOfAnswer(request, pattern);
 			if (pos >= 0)
 			{
 				string blinkcount = _usbreceivebuf[pos + 4].ToString();
@@ -1300,22 +1300,22 @@ namespace IBUSLogger
 			if (port == null)
 				return;
 
-			byte[] data2 = new byte[buffer.Length + 1];
-			Array.Copy(buffer, data2, buffer.Length);
+			byte[] frame = new byte[buffer.Length + 1];
+			Array.Copy(buffer, frame, buffer.Length);
 
 			// add size at pos 1
-			data2[1] = (byte)(buffer.Length - 1);
+			frame[1] = (byte)(buffer.Length - 1);
 
 			var chk = (byte)(0);
 			// XOR of every byte before the checksum. A receiver XORing the whole frame, checksum
 			// included, gets zero.
 			for (int i = 0; i < buffer.Length; i++)
-				chk ^= data2[i];
-			data2[buffer.Length] = chk;
+				chk ^= frame[i];
+			frame[buffer.Length] = chk;
 
 			// Writes to _usbPort, not to the port passed in. The null check only looks at the
 			// argument.
-			_usbPort.Write(data2, 0, data2.Length);
+			_usbPort.Write(frame, 0, frame.Length);
 		}
 
 		private int WriteAndGetIndexOfAnswer(byte[] message, byte[] answer, long timeout = 200)
@@ -1333,12 +1333,12 @@ namespace IBUSLogger
 				// The extra bytes account for the request itself, which can show up among the
 				// received data.
 				if (_usbreceivebuf.Count < message.Length + answer.Length) continue;
-				var index1 = IndexOfAnswer(answer);
+				var index = IndexOfAnswer(answer);
 				// A pattern match only counts if the frame starting there also passes the XOR
 				// check. Otherwise polling continues until the timeout, and -1 comes back.
-				if ((index1 >= 0) && (UsbChk(index1)))
+				if ((index >= 0) && (UsbChk(index)))
 				{
-					return index1;
+					return index;
 				}
 			}
 			return -1;

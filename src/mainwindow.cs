@@ -992,7 +992,7 @@ namespace IBUSLogger
 					info += $"Time = {dt.ToLocalTime()}";
 
 				// Example: bytes 0x00 0x64 give 100 / 4 = 25.
-				double temp = (long)(data[index++] * 256 + data[index++])/4.0;
+				double temp = (data[index++] * 256 + data[index++])/4.0;
 				info += $"\r\nTemperature = {temp}";
 
 				string serial = string.Empty;
@@ -1081,7 +1081,7 @@ namespace IBUSLogger
 				else
 				{
 					// compute local time
-					DateTime dt2 = new DateTime(now.Year, now.Month, now.Day, (int)data[3], (int)data[4], 0, DateTimeKind.Utc).ToLocalTime();
+					DateTime dt2 = new DateTime(now.Year, now.Month, now.Day, data[3], data[4], 0, DateTimeKind.Utc).ToLocalTime();
 					// Big-endian minutes. Example: 0x00 0x78 is 120.
 					int duration = data[5] * 256 + data[6];
 					DateTime end = dt2.AddMinutes(duration);
@@ -1090,7 +1090,7 @@ namespace IBUSLogger
 					try
 					{
 						// ... and the silly old part 2012
-						end = new DateTime(now.Year, now.Month, now.Day, (int)data[5], (int)data[6], 0, DateTimeKind.Utc).ToLocalTime();
+						end = new DateTime(now.Year, now.Month, now.Day, data[5], data[6], 0, DateTimeKind.Utc).ToLocalTime();
 						info += $"  OldEndTime= {end.Hour:00}:{end.Minute:00}";
 					}
 					catch { }
@@ -1188,7 +1188,7 @@ namespace IBUSLogger
 					DateTime dt = DateTime.UtcNow;
 					// Start hour and minute are stored as today's time. The shown code does not
 					// set DateTimeKind, so it stays Unspecified and ToLocalTime treats it as UTC.
-					DateTime startTime = new DateTime(dt.Year, dt.Month, dt.Day, (int)bt[1], (int)bt[2], 0).ToLocalTime();
+					DateTime startTime = new DateTime(dt.Year, dt.Month, dt.Day, bt[1], bt[2], 0).ToLocalTime();
 
 					string s = "";
 					if ((bt[4] & 0x04) != 0) s += "MO ";
@@ -1306,7 +1306,7 @@ namespace IBUSLogger
 			// add size at pos 1
 			frame[1] = (byte)(buffer.Length - 1);
 
-			var chk = (byte)(0);
+			byte chk = 0;
 			// XOR of every byte before the checksum. A receiver XORing the whole frame, checksum
 			// included, gets zero.
 			for (int i = 0; i < buffer.Length; i++)
@@ -1531,11 +1531,11 @@ namespace IBUSLogger
 		}
 		public static int GetHexVal(char hex)
 		{
-			int val = (int)hex;
+			int val = hex;
 			if ((val >= 48) && (val <= 57)) return val - 48; // 0-9
 			// Only uppercase A-F are accepted; lowercase gives -1, which makes the whole parse
 			// return null.
-			if ((val >= 65) && (val <= 70)) return val - (val < 58 ? 48 : 55); // A-F
+			if ((val >= 65) && (val <= 70)) return val - 55; // A-F
 			return -1;
 		}
 

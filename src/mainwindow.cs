@@ -467,9 +467,8 @@ namespace IBUSLogger
 			{
 				try
 				{
-					System.IO.Stream stream = fs;
 					{
-						using (StreamReader sr = new StreamReader(stream))
+						using (StreamReader sr = new StreamReader(fs))
 						{
 							while(!sr.EndOfStream)
 							{
@@ -550,9 +549,6 @@ namespace IBUSLogger
 			if (!ReadLogData(logfileName, out logInfo))
 				return;
 
-			// Scales for a log recorded with a different Stopwatch frequency than this machine's.
-			double factor = (double)log.Frequency / Stopwatch.Frequency;
-
 			using (FileStream fs = new FileStream(reportFileName, FileMode.Create))
 			using (FileStream fsf = new FileStream(reportFilteredFileName, FileMode.Create))
 			using (FileStream fsfa = new FileStream(reportFilteredAllFileName, FileMode.Create))
@@ -617,8 +613,6 @@ namespace IBUSLogger
 
 						string text = sbHex.ToString();
 						sb.Append(text);
-
-						int l1 = sb.Length;
 
 						sbComment.Clear();
 						// Matching is done on the hex text, "XX " per byte, so byte n starts at
@@ -914,7 +908,6 @@ namespace IBUSLogger
 
 			var telegrams = new List<PlayEntry>();
 
-			var size = 0;
 			foreach (var pe in data)
 			{
 				// Selects speed telegrams only. Every entry is assumed to have at least 4 data
@@ -923,7 +916,6 @@ namespace IBUSLogger
 				{
 					telegrams.Add(pe);
 				}
-				size += pe.Data.Length;
 			}
 
 			if (telegrams.Count == 0)
@@ -1220,7 +1212,6 @@ namespace IBUSLogger
 			int pos = WriteAndGetIndexOfAnswer(request, pattern);
 			if (pos >= 0)
 			{
-				var bt = new byte[4];
 				var data = _usbreceivebuf.ToArray();
 
 				// Latitude and longitude are 4-byte floats in machine byte order, read directly

@@ -1178,8 +1178,8 @@ namespace IBUSLogger
 					Array.Copy(_usbreceivebuf.ToArray(), pos + 4, bt, 0, bt.Length);
 
 					DateTime dt = DateTime.UtcNow;
-					// Start hour and minute are stored as today's time. The shown code does not
-					// set DateTimeKind, so it stays Unspecified and ToLocalTime treats it as UTC.
+					// Start hour and minute are stored as today's time. No DateTimeKind is set,
+					// so it stays Unspecified and ToLocalTime treats it as UTC.
 					DateTime startTime = new DateTime(dt.Year, dt.Month, dt.Day, bt[1], bt[2], 0).ToLocalTime();
 
 					string s = "";
@@ -1312,7 +1312,7 @@ namespace IBUSLogger
 		private int WriteAndGetIndexOfAnswer(byte[] message, byte[] answer, long timeout = 200)
 		{
 			// The buffer is cleared before sending, so the returned index points into the answer
-			// to this request only. Send and receive in the shown code share this buffer.
+			// to this request only.
 			_usbreceivebuf.Clear();
 			SendTelegram(_usbPort, message);
 			_usbPort.BaseStream.Flush();
@@ -1349,7 +1349,7 @@ namespace IBUSLogger
 					i++;
 				else
 				{
-					// not matching, reset to start alars
+					// not matching, reset to start
 					i = (_usbreceivebuf[j] == pattern[0]) ? 1 : 0;
 				}
 				if (pattern.Length == i)  // index of first char
